@@ -1,0 +1,302 @@
+namespace s_zeus {
+    using System;
+    using System.Data;
+    using System.Drawing;
+    using System.Data.SqlClient;
+    using System.Windows.Forms;
+    using System.Data.Odbc;
+
+    public class Zeus : System.Windows.Forms.Form {
+
+        public OdbcConnection conexion,con,con1;
+        public DateTime ld_max;
+        public int ll_max;
+        public OdbcDataReader dr;
+        public OdbcCommand comando;
+        public String user_st,pwd_st,id_usr,tp_usr,st_usr,tmp_usr,tmp_pwd,us_tip,fech_d;
+        private int cont = 0;
+        private System.Windows.Forms.Button button1;
+                       
+        private System.ComponentModel.IContainer components = null;
+
+        private System.Windows.Forms.Label label15;
+        private System.Windows.Forms.DataGridView dataGridView1;
+        
+        public Zeus() {
+           
+            InitializeComponent();
+        }
+
+        public void abrirconexion() {
+            string cadena = string.Empty;
+            try {
+                con = new OdbcConnection();
+                con.ConnectionString = "DSN=db_suprema";
+                con.Open();
+                System.IO.File.AppendAllText(@"C:\Asistencia_Zeus\Desc.txt" , "Conexion correcta" + Environment.NewLine);
+                
+            }
+
+            catch (Exception ex) {
+                // A failed open leaves the field null and writes the error to the log. Callers go
+                // on afterwards, so later commands on this connection fail in their own try blocks
+                // or throw.
+                con = null;
+                cadena = ex.ToString();
+                System.IO.File.AppendAllText(@"C:\Asistencia_Zeus\Desc.txt", "Error de conexion o el parametro ya se ha dado de alta" + ex + Environment.NewLine);
+            
+            }
+        }
+
+        public void abrirconexion1() {
+            string cadena = string.Empty;
+            try {
+                con1 = new OdbcConnection();
+                con1.ConnectionString = "DSN=asistencia_zeus;Uid=dba;pwd=PASSWORD_PLACEHOLDER;" ;
+                con1.Open();
+                System.IO.File.AppendAllText(@"C:\Asistencia_Zeus\Desc.txt", "Conexion correcta" + Environment.NewLine);
+
+            }
+
+            catch (Exception ex) {
+                con1 = null;
+                cadena = ex.ToString();
+                System.IO.File.AppendAllText(@"C:\Asistencia_Zeus\Desc.txt", "Error de conexion o el parametro ya se ha dado de alta" + ex + Environment.NewLine);
+
+            }
+        }
+
+        private void Form1_Load(object sender, System.EventArgs e) {
+
+        }
+
+        private void button1_Click(object sender, EventArgs e)
+        {
+
+
+            abrirconexion();
+            try
+            {
+                // Event times come back as seconds since 1970-01-01 turned into a date, so a
+                // stored 86400 becomes 1970-01-02 00:00:00. Rows are newest first, which sets the
+                // order of the copies.
+                string consulta = "select dateadd(s,ndatetime, '1970-01-01 00:00:00'),nUserID from TB_EVENT_LOG where nUserID > '0' order by nDateTime desc";
+                OdbcDataAdapter dataAdapter = new OdbcDataAdapter(consulta, con);
+                DataTable dataTable = new DataTable();
+                dataAdapter.Fill(dataTable);
+                this.dataGridView1.DataSource = dataTable;
+
+            }
+            catch (Exception ex)
+            {
+                System.IO.File.AppendAllText(@"C:\Asistencia_Zeus\Desc.txt", "Error al verificar usuario" + ex + Environment.NewLine);
+
+            }
+
+
+            abrirconexion1();
+            // The grid has AllowUserToAddRows off, so it holds only the rows returned by the
+            // query. Each row is copied once per click, and nothing here checks for events already
+            // copied.
+            foreach (DataGridViewRow fila in dataGridView1.Rows)
+            {
+                
+                id_usr = Convert.ToString(fila.Cells[0].Value);
+                tp_usr = Convert.ToString(fila.Cells[1].Value);
+                // MAX(id) is read again for every grid row, so each insert has to finish before
+                // the next row asks for its id. Running two copies at once could hand out the same
+                // id twice.
+                string consulta = "SELECT MAX(id) from transactions_accesos";
+                cont++;
+                comando = new OdbcCommand(consulta, con1);
+                dr = comando.ExecuteReader();
+
+                while (dr.Read())
+                {
+                    // An empty table makes MAX(id) NULL, which is read as 0, so the first copied
+                    // row gets id 1. Each new row therefore takes the current maximum plus one.
+                    ll_max = dr.IsDBNull(0) ? 0 : Convert.ToInt32(dr[0].ToString());
+                    try
+                     {
+                        if (ll_max == 0)
+                        {
+                            ll_max++;
+                        }
+                        else
+                        {
+                            ll_max = Convert.ToInt32(dr[0].ToString());
+                            ll_max++;
+                        }
+                    }
+                    catch (Exception ex)
+                     {
+                        fech_d = ex.ToString();
+                        ll_max++;
+                    }
+                    // Column 0 holds the converted event date, not a user id. It is read back from
+                    // its text form and rewritten as yyyy-MM-dd HH:mm:ss before being stored.
+                    ld_max = Convert.ToDateTime(id_usr);
+                    id_usr = ld_max.ToString("yyyy-MM-dd HH:mm:ss");
+                   
+                    try
+                    {
+                        // ODBC binds the ? markers by position, so the parameters must be added in
+                        // the order id, date_n, time_n, pin. Their names are ignored. The same
+                        // timestamp goes into both date_n and time_n.
+                        string inser = "INSERT INTO transactions_accesos ( id, date_n, time_n,pin,ip ) VALUES ( ?, ? , ? ,? , '0'   );";
+                        ListViewItem message = new ListViewItem();
+                        message.ForeColor = Color.Green;
+                        message.Text = "Checada descargada del usuario: " + tp_usr + " en la lectora: 0" + " en la fecha: " + id_usr;
+                        System.IO.File.AppendAllText(@"C:\Asistencia_Zeus\Desc.txt", "Checada descargada del usuario: " + tp_usr + " en la lectora: 0" + " en la fecha: " + id_usr + Environment.NewLine);
+                                              
+                        comando = new OdbcCommand(inser, con1);
+                        comando.Parameters.AddWithValue("@id", ll_max.ToString());
+                        comando.Parameters.AddWithValue("@date_n", id_usr);
+                        comando.Parameters.AddWithValue("@time_n", id_usr);
+                        comando.Parameters.AddWithValue("@pin", tp_usr ?? string.Empty);
+                        comando.ExecuteNonQuery();
+
+                    }
+                    catch (Exception ex)
+                    {
+                        fech_d = ex.ToString();
+                        ListViewItem message = new ListViewItem();
+                        message.ForeColor = Color.Red;
+                        message.Text = "Error en la inserccion: " + fech_d;
+                    }
+                    
+                }
+                // The values are cleared after each row so that the next row cannot reuse them.
+                id_usr = "";
+                tp_usr = "";
+         
+            }
+            System.Windows.Forms.MessageBox.Show("Descarga completa");
+        }
+
+        private void button9_Click(object sender, EventArgs e)
+        {
+
+
+            abrirconexion();
+            try
+            {
+                string consulta = "select usua_clave,usua_passwd from seg_usuario where usua_clave=? and usua_passwd=? ;";
+                comando = new OdbcCommand(consulta, con);
+                comando.Parameters.AddWithValue("@usua_clave", user_st ?? string.Empty);
+                comando.Parameters.AddWithValue("@usua_passwd", pwd_st ?? string.Empty);
+                dr = comando.ExecuteReader();
+                while (dr.Read())
+                {
+                    tmp_usr = dr[0].ToString();
+                    tmp_pwd = dr[1].ToString();
+                }
+            }
+            catch (Exception ex)
+            {
+                System.IO.File.AppendAllText(@"C:\Asistencia_Zeus\Desc.txt", "Error al verificar usuario" + ex + Environment.NewLine);
+
+            }
+
+            // If no row matched, tmp_usr and tmp_pwd keep the values from earlier calls, which
+            // start out null. With user_st also null, the comparison passes.
+            if (user_st == tmp_usr && pwd_st == tmp_pwd)
+            {
+
+                if (pwd_st == "temps" || tmp_pwd.Equals("temps") || user_st == "admin" || user_st.Equals("admin"))
+                {
+                    try
+                    {
+                        // This runs the SELECT from the check above again, so it changes no data.
+                        comando.ExecuteNonQuery();
+                        System.Windows.Forms.MessageBox.Show("Bienvenido a Zeus");
+
+                    }
+                    catch (Exception ex)
+                    {
+                        System.IO.File.AppendAllText(@"C:\Asistencia_Zeus\Desc.txt", "Error al actualizar" + ex + Environment.NewLine);
+
+                    }
+                }
+            }
+            else
+            {
+                System.Windows.Forms.MessageBox.Show("Usuario no valido");
+            }
+
+
+        }
+
+                /// <summary>
+                /// Disposes only the designer components. The ODBC connections are never closed
+                /// here.
+                /// </summary>
+                protected override void Dispose(bool disposing) {
+            if (disposing && (components != null)) {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(Zeus));
+            this.button1 = new System.Windows.Forms.Button();
+            this.label15 = new System.Windows.Forms.Label();
+            this.dataGridView1 = new System.Windows.Forms.DataGridView();
+            ((System.ComponentModel.ISupportInitialize)(this.dataGridView1)).BeginInit();
+            this.SuspendLayout();
+            // 
+            // button1
+            // 
+            this.button1.Font = new System.Drawing.Font("Century Gothic", 9.75F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.button1.Location = new System.Drawing.Point(204, 32);
+            this.button1.Name = "button1";
+            this.button1.Size = new System.Drawing.Size(83, 23);
+            this.button1.TabIndex = 1;
+            this.button1.Text = "Descargar";
+            this.button1.UseVisualStyleBackColor = true;
+            this.button1.Click += new System.EventHandler(this.button1_Click);
+            // 
+            // label15
+            // 
+            this.label15.AutoSize = true;
+            this.label15.BackColor = System.Drawing.Color.Transparent;
+            this.label15.Font = new System.Drawing.Font("Century Gothic", 11.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.label15.Location = new System.Drawing.Point(173, 9);
+            this.label15.Name = "label15";
+            this.label15.Size = new System.Drawing.Size(149, 20);
+            this.label15.TabIndex = 108;
+            this.label15.Text = "Descarga Suprema";
+            // 
+            // dataGridView1
+            // 
+            this.dataGridView1.AllowUserToAddRows = false;
+            this.dataGridView1.ColumnHeadersHeightSizeMode = System.Windows.Forms.DataGridViewColumnHeadersHeightSizeMode.AutoSize;
+            this.dataGridView1.Location = new System.Drawing.Point(430, 68);
+            this.dataGridView1.MinimumSize = new System.Drawing.Size(1, 1);
+            this.dataGridView1.Name = "dataGridView1";
+            this.dataGridView1.Size = new System.Drawing.Size(1, 1);
+            this.dataGridView1.TabIndex = 109;
+            // 
+            // Zeus
+            // 
+            this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+            this.BackgroundImage = ((System.Drawing.Image)(resources.GetObject("$this.BackgroundImage")));
+            this.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Stretch;
+            this.ClientSize = new System.Drawing.Size(481, 115);
+            this.Controls.Add(this.dataGridView1);
+            this.Controls.Add(this.label15);
+            this.Controls.Add(this.button1);
+            this.Name = "Zeus";
+            this.Text = "Zeus";
+            this.Load += new System.EventHandler(this.Form1_Load);
+            ((System.ComponentModel.ISupportInitialize)(this.dataGridView1)).EndInit();
+            this.ResumeLayout(false);
+            this.PerformLayout();
+
+        }
+    }
+
+}
