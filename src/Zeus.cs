@@ -276,6 +276,7 @@ namespace s_zeus {
             this.dataGridView1.Location = new System.Drawing.Point(430, 68);
             this.dataGridView1.MinimumSize = new System.Drawing.Size(1, 1);
             this.dataGridView1.Name = "dataGridView1";
+            this.dataGridView1.RowHeadersVisible = false;
             this.dataGridView1.Size = new System.Drawing.Size(1, 1);
             this.dataGridView1.TabIndex = 109;
             // 

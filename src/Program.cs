@@ -1,0 +1,12 @@
+namespace s_zeus {
+    using System;
+    using System.Windows.Forms;
+
+    public static class Program {
+
+        [STAThread]
+        public static void Main() {
+            Application.Run(new Zeus());
+        }
+    }
+}
