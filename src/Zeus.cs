@@ -16,6 +16,7 @@ namespace s_zeus {
         public String user_st,pwd_st,id_usr,tp_usr,st_usr,tmp_usr,tmp_pwd,us_tip,fech_d;
         private int cont = 0;
         private System.Windows.Forms.Button button1;
+        private System.Windows.Forms.Button button9;
                        
         private System.ComponentModel.IContainer components = null;
 
@@ -191,6 +192,7 @@ namespace s_zeus {
                     tmp_usr = dr[0].ToString();
                     tmp_pwd = dr[1].ToString();
                 }
+                dr.Close();
             }
             catch (Exception ex)
             {
@@ -242,6 +244,7 @@ namespace s_zeus {
         {
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(Zeus));
             this.button1 = new System.Windows.Forms.Button();
+            this.button9 = new System.Windows.Forms.Button();
             this.label15 = new System.Windows.Forms.Label();
             this.dataGridView1 = new System.Windows.Forms.DataGridView();
             ((System.ComponentModel.ISupportInitialize)(this.dataGridView1)).BeginInit();
@@ -257,6 +260,17 @@ namespace s_zeus {
             this.button1.Text = "Descargar";
             this.button1.UseVisualStyleBackColor = true;
             this.button1.Click += new System.EventHandler(this.button1_Click);
+            // 
+            // button9
+            // 
+            this.button9.Font = new System.Drawing.Font("Century Gothic", 9.75F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.button9.Location = new System.Drawing.Point(204, 64);
+            this.button9.Name = "button9";
+            this.button9.Size = new System.Drawing.Size(83, 23);
+            this.button9.TabIndex = 2;
+            this.button9.Text = "Entrar";
+            this.button9.UseVisualStyleBackColor = true;
+            this.button9.Click += new System.EventHandler(this.button9_Click);
             // 
             // label15
             // 
@@ -290,6 +304,7 @@ namespace s_zeus {
             this.Controls.Add(this.dataGridView1);
             this.Controls.Add(this.label15);
             this.Controls.Add(this.button1);
+            this.Controls.Add(this.button9);
             this.Name = "Zeus";
             this.Text = "Zeus";
             this.Load += new System.EventHandler(this.Form1_Load);

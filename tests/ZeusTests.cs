@@ -72,5 +72,23 @@ namespace s_zeus {
             Click(new Zeus(), "button1");
             Assert.Equal("42|1970-01-01|00:00:00|9|0", Copies()[2]);
         }
+
+        private static string Login(string user, string password) {
+            Zeus zeus = new Zeus();
+            zeus.user_st = user;
+            zeus.pwd_st = password;
+            return Click(zeus, "button9");
+        }
+
+        [Fact]
+        public void LoginWelcomesAdminOrTempsPasswordAndRefusesUnknown() {
+            Sql("db_suprema", "delete from seg_usuario");
+            Sql("db_suprema", "insert into seg_usuario values ('admin', 'secreto'), ('pedro', 'temps')");
+
+            Assert.Equal("Bienvenido a Zeus", Login("admin", "secreto"));
+            Assert.Equal("Bienvenido a Zeus", Login("pedro", "temps"));
+            Assert.Equal("Usuario no valido", Login("admin", "mala"));
+            Assert.Equal("Usuario no valido", Login(string.Empty, string.Empty));
+        }
     }
 }
