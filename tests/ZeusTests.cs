@@ -55,6 +55,7 @@ namespace s_zeus {
             Sql("db_suprema", "delete from TB_EVENT_LOG");
             Sql("asistencia_zeus", "delete from transactions_accesos");
             Sql("db_suprema", "insert into TB_EVENT_LOG (nDateTime, nUserID) values (86400, 7), (90061, 8), (95000, 0)");
+            File.Delete(@"C:\Asistencia_Zeus\Desc.txt");
 
             Assert.Equal("Descarga completa", Click(new Zeus(), "button1"));
             Assert.Equal(new[] { "1|1970-01-02|01:01:01|8|0", "2|1970-01-02|00:00:00|7|0" }, Copies());
