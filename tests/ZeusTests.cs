@@ -9,11 +9,15 @@ namespace s_zeus {
     // The tests share the databases that stubs/start-db sets up, so they stay in one class.
     public class ZeusTests {
 
-        private static List<string> Sql(string dsn, string sql) {
+        private static List<string> Sql(string dsn, string sql, params object[] values) {
             List<string> rows = new List<string>();
             using (OdbcConnection con = new OdbcConnection("DSN=" + dsn + ";Uid=dba;pwd=PASSWORD_PLACEHOLDER;")) {
                 con.Open();
-                using (OdbcDataReader dr = new OdbcCommand(sql, con).ExecuteReader()) {
+                OdbcCommand comando = new OdbcCommand(sql, con);
+                foreach (object value in values) {
+                    comando.Parameters.AddWithValue("?", value);
+                }
+                using (OdbcDataReader dr = comando.ExecuteReader()) {
                     while (dr.Read()) {
                         rows.Add(dr[0].ToString());
                     }
@@ -54,7 +58,7 @@ namespace s_zeus {
         public void DownloadCopiesReaderEventsNewestFirst() {
             Sql("db_suprema", "delete from TB_EVENT_LOG");
             Sql("asistencia_zeus", "delete from transactions_accesos");
-            Sql("db_suprema", "insert into TB_EVENT_LOG (nDateTime, nUserID) values (86400, 7), (90061, 8), (95000, 0)");
+            Sql("db_suprema", "insert into TB_EVENT_LOG (nDateTime, nUserID) values (?, ?), (?, ?), (?, ?)", 86400, 7, 90061, 8, 95000, 0);
             File.Delete(@"C:\Asistencia_Zeus\Desc.txt");
 
             Assert.Equal("Descarga completa", Click(new Zeus(), "button1"));
@@ -67,8 +71,9 @@ namespace s_zeus {
         public void DownloadContinuesFromTheHighestId() {
             Sql("db_suprema", "delete from TB_EVENT_LOG");
             Sql("asistencia_zeus", "delete from transactions_accesos");
-            Sql("asistencia_zeus", "insert into transactions_accesos values (41, '2020-01-01', '08:00:00', '3', '0'), (5, '2020-01-01', '09:00:00', '4', '0')");
-            Sql("db_suprema", "insert into TB_EVENT_LOG (nDateTime, nUserID) values (0, 9)");
+            Sql("asistencia_zeus", "insert into transactions_accesos values (?, ?, ?, ?, ?), (?, ?, ?, ?, ?)",
+                41, "2020-01-01", "08:00:00", "3", "0", 5, "2020-01-01", "09:00:00", "4", "0");
+            Sql("db_suprema", "insert into TB_EVENT_LOG (nDateTime, nUserID) values (?, ?)", 0, 9);
 
             Click(new Zeus(), "button1");
             Assert.Equal("42|1970-01-01|00:00:00|9|0", Copies()[2]);
@@ -84,7 +89,7 @@ namespace s_zeus {
         [Fact]
         public void LoginWelcomesAdminOrTempsPasswordAndRefusesUnknown() {
             Sql("db_suprema", "delete from seg_usuario");
-            Sql("db_suprema", "insert into seg_usuario values ('admin', 'secreto'), ('pedro', 'temps')");
+            Sql("db_suprema", "insert into seg_usuario values (?, ?), (?, ?)", "admin", "secreto", "pedro", "temps");
 
             Assert.Equal("Bienvenido a Zeus", Login("admin", "secreto"));
             Assert.Equal("Bienvenido a Zeus", Login("pedro", "temps"));
