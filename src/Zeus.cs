@@ -180,6 +180,8 @@ namespace s_zeus {
 
 
             abrirconexion();
+            tmp_usr = null;
+            tmp_pwd = null;
             try
             {
                 string consulta = "select usua_clave,usua_passwd from seg_usuario where usua_clave=? and usua_passwd=? ;";
@@ -200,9 +202,8 @@ namespace s_zeus {
 
             }
 
-            // If no row matched, tmp_usr and tmp_pwd keep the values from earlier calls, which
-            // start out null. With user_st also null, the comparison passes.
-            if (user_st == tmp_usr && pwd_st == tmp_pwd)
+            // tmp_usr and tmp_pwd stay null unless this lookup found a row.
+            if (tmp_usr != null && user_st == tmp_usr && pwd_st == tmp_pwd)
             {
 
                 if (pwd_st == "temps" || tmp_pwd.Equals("temps") || user_st == "admin" || user_st.Equals("admin"))

@@ -1,4 +1,5 @@
 namespace s_zeus {
+    using System;
     using System.Collections.Generic;
     using System.Data.Odbc;
     using System.IO;
@@ -26,8 +27,9 @@ namespace s_zeus {
             return rows;
         }
 
-        // Shows the form as Main does, clicks the named button and returns the text of the box it shows.
-        private static string Click(Zeus zeus, string button) {
+        // Shows the form as Main does, clicks the named button (again after running again, if given) and
+        // returns the text of the last box shown.
+        private static string Click(Zeus zeus, string button, Action again = null) {
             string text = null;
             Timer timer = new Timer { Interval = 100 };
             timer.Tick += (s, e) => {
@@ -43,6 +45,10 @@ namespace s_zeus {
             zeus.Shown += (s, e) => {
                 timer.Start();
                 ((Button)zeus.Controls[button]).PerformClick();
+                if (again != null) {
+                    again();
+                    ((Button)zeus.Controls[button]).PerformClick();
+                }
                 timer.Stop();
                 zeus.Close();
             };
@@ -95,6 +101,12 @@ namespace s_zeus {
             Assert.Equal("Bienvenido a Zeus", Login("pedro", "temps"));
             Assert.Equal("Usuario no valido", Login("admin", "mala"));
             Assert.Equal("Usuario no valido", Login(string.Empty, string.Empty));
+            Assert.Equal("Usuario no valido", Login(null, null));
+
+            Zeus zeus = new Zeus();
+            zeus.user_st = "admin";
+            zeus.pwd_st = "secreto";
+            Assert.Equal("Usuario no valido", Click(zeus, "button9", () => Sql("db_suprema", "delete from seg_usuario")));
         }
     }
 }
