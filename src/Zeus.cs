@@ -39,9 +39,8 @@ namespace s_zeus {
             }
 
             catch (Exception ex) {
-                // A failed open leaves the field null and writes the error to the log. Callers go
-                // on afterwards, so later commands on this connection fail in their own try blocks
-                // or throw.
+                // A failed open leaves the field null and writes the error to the log. Callers then
+                // stop, or their commands on this connection fail in their own try blocks.
                 con = null;
                 cadena = ex.ToString();
                 System.IO.File.AppendAllText(@"C:\Asistencia_Zeus\Desc.txt", "Error de conexion o el parametro ya se ha dado de alta" + ex + Environment.NewLine);
@@ -91,14 +90,20 @@ namespace s_zeus {
             catch (Exception ex)
             {
                 System.IO.File.AppendAllText(@"C:\Asistencia_Zeus\Desc.txt", "Error al verificar usuario" + ex + Environment.NewLine);
-
+                this.dataGridView1.DataSource = null;
+                return;
             }
 
 
             abrirconexion1();
+            if (con1 == null)
+            {
+                return;
+            }
+            fech_d = null;
             // The grid has AllowUserToAddRows off, so it holds only the rows returned by the
-            // query. Each row is copied once per click, and nothing here checks for events already
-            // copied.
+            // query. A row whose event is already in transactions_accesos is skipped, so another
+            // click copies only new events.
             foreach (DataGridViewRow fila in dataGridView1.Rows)
             {
                 
@@ -141,6 +146,15 @@ namespace s_zeus {
                    
                     try
                     {
+                        comando = new OdbcCommand("SELECT COUNT(*) FROM transactions_accesos WHERE date_n = ? AND time_n = ? AND pin = ? AND ip = ?", con1);
+                        comando.Parameters.AddWithValue("@date_n", ld_max.ToString("yyyy-MM-dd"));
+                        comando.Parameters.AddWithValue("@time_n", ld_max.ToString("HH:mm:ss"));
+                        comando.Parameters.AddWithValue("@pin", tp_usr ?? string.Empty);
+                        comando.Parameters.AddWithValue("@ip", "0");
+                        if (Convert.ToInt32(comando.ExecuteScalar()) > 0)
+                        {
+                            continue;
+                        }
                         // ODBC binds the ? markers by position, so the parameters must be added in
                         // the order id, date_n, time_n, pin. Their names are ignored. The same
                         // timestamp goes into both date_n and time_n.
@@ -148,7 +162,6 @@ namespace s_zeus {
                         ListViewItem message = new ListViewItem();
                         message.ForeColor = Color.Green;
                         message.Text = "Checada descargada del usuario: " + tp_usr + " en la lectora: 0" + " en la fecha: " + id_usr;
-                        System.IO.File.AppendAllText(@"C:\Asistencia_Zeus\Desc.txt", "Checada descargada del usuario: " + tp_usr + " en la lectora: 0" + " en la fecha: " + id_usr + Environment.NewLine);
                                               
                         comando = new OdbcCommand(inser, con1);
                         comando.Parameters.AddWithValue("@id", ll_max.ToString());
@@ -156,6 +169,7 @@ namespace s_zeus {
                         comando.Parameters.AddWithValue("@time_n", id_usr);
                         comando.Parameters.AddWithValue("@pin", tp_usr ?? string.Empty);
                         comando.ExecuteNonQuery();
+                        System.IO.File.AppendAllText(@"C:\Asistencia_Zeus\Desc.txt", "Checada descargada del usuario: " + tp_usr + " en la lectora: 0" + " en la fecha: " + id_usr + Environment.NewLine);
 
                     }
                     catch (Exception ex)
@@ -167,12 +181,13 @@ namespace s_zeus {
                     }
                     
                 }
+                dr.Close();
                 // The values are cleared after each row so that the next row cannot reuse them.
                 id_usr = "";
                 tp_usr = "";
          
             }
-            System.Windows.Forms.MessageBox.Show("Descarga completa");
+            System.Windows.Forms.MessageBox.Show(fech_d == null ? "Descarga completa" : "Error en la inserccion: " + fech_d);
         }
 
         private void button9_Click(object sender, EventArgs e)

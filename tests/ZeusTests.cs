@@ -2,6 +2,7 @@ namespace s_zeus {
     using System;
     using System.Collections.Generic;
     using System.Data.Odbc;
+    using System.Diagnostics;
     using System.IO;
     using System.Reflection;
     using System.Windows.Forms;
@@ -69,6 +70,8 @@ namespace s_zeus {
 
             Assert.Equal("Descarga completa", Click(new Zeus(), "button1"));
             Assert.Equal(new[] { "1|1970-01-02|01:01:01|8|0", "2|1970-01-02|00:00:00|7|0" }, Copies());
+            Click(new Zeus(), "button1");
+            Assert.Equal(2, Copies().Count);
             Assert.Contains("Checada descargada del usuario: 7 en la lectora: 0 en la fecha: 1970-01-02 00:00:00",
                 File.ReadAllText(@"C:\Asistencia_Zeus\Desc.txt"));
         }
@@ -83,6 +86,18 @@ namespace s_zeus {
 
             Click(new Zeus(), "button1");
             Assert.Equal("42|1970-01-01|00:00:00|9|0", Copies()[2]);
+        }
+
+        [Fact]
+        public void DownloadStopsWhenTheTargetDatabaseIsUnreachable() {
+            Sql("db_suprema", "delete from TB_EVENT_LOG");
+            Sql("db_suprema", "insert into TB_EVENT_LOG (nDateTime, nUserID) values (?, ?)", 0, 9);
+            Process.Start("mariadb", "-e \"revoke all on asistencia_zeus.* from dba@localhost\"").WaitForExit();
+            try {
+                Assert.Null(Click(new Zeus(), "button1"));
+            } finally {
+                Process.Start("mariadb", "-e \"grant all on asistencia_zeus.* to dba@localhost\"").WaitForExit();
+            }
         }
 
         private static string Login(string user, string password) {
