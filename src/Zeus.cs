@@ -31,6 +31,7 @@ namespace s_zeus {
         public void abrirconexion() {
             string cadena = string.Empty;
             try {
+                con?.Dispose();
                 con = new OdbcConnection();
                 con.ConnectionString = "DSN=db_suprema";
                 con.Open();
@@ -51,6 +52,7 @@ namespace s_zeus {
         public void abrirconexion1() {
             string cadena = string.Empty;
             try {
+                con1?.Dispose();
                 con1 = new OdbcConnection();
                 con1.ConnectionString = "DSN=asistencia_zeus;Uid=dba;pwd=PASSWORD_PLACEHOLDER;" ;
                 con1.Open();
@@ -246,12 +248,15 @@ namespace s_zeus {
         }
 
                 /// <summary>
-                /// Disposes only the designer components. The ODBC connections are never closed
-                /// here.
+                /// Disposes the designer components and the ODBC connections.
                 /// </summary>
                 protected override void Dispose(bool disposing) {
             if (disposing && (components != null)) {
                 components.Dispose();
+            }
+            if (disposing) {
+                con?.Dispose();
+                con1?.Dispose();
             }
             base.Dispose(disposing);
         }
