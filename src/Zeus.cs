@@ -29,7 +29,6 @@ namespace s_zeus {
         }
 
         public void abrirconexion() {
-            string cadena = string.Empty;
             try {
                 con?.Dispose();
                 con = new OdbcConnection();
@@ -43,14 +42,12 @@ namespace s_zeus {
                 // A failed open leaves the field null and writes the error to the log. Callers then
                 // stop, or their commands on this connection fail in their own try blocks.
                 con = null;
-                cadena = ex.ToString();
                 System.IO.File.AppendAllText(@"C:\Asistencia_Zeus\Desc.txt", "Error de conexion o el parametro ya se ha dado de alta" + ex + Environment.NewLine);
             
             }
         }
 
         public void abrirconexion1() {
-            string cadena = string.Empty;
             try {
                 con1?.Dispose();
                 con1 = new OdbcConnection();
@@ -62,7 +59,6 @@ namespace s_zeus {
 
             catch (Exception ex) {
                 con1 = null;
-                cadena = ex.ToString();
                 System.IO.File.AppendAllText(@"C:\Asistencia_Zeus\Desc.txt", "Error de conexion o el parametro ya se ha dado de alta" + ex + Environment.NewLine);
 
             }
