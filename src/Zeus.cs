@@ -9,11 +9,11 @@ namespace s_zeus {
     public class Zeus : System.Windows.Forms.Form {
 
         public OdbcConnection conexion,con,con1;
-        public DateTime ld_max;
+        public DateTime ld_fecha;
         public int ll_max;
         public OdbcDataReader dr;
         public OdbcCommand comando;
-        public String user_st,pwd_st,id_usr,tp_usr,st_usr,tmp_usr,tmp_pwd,us_tip,fech_d;
+        public String user_st,pwd_st,fecha_ev,pin_usr,st_usr,tmp_usr,tmp_pwd,us_tip,error_ins;
         private int cont = 0;
         private System.Windows.Forms.Button button1;
         private System.Windows.Forms.Button button9;
@@ -98,15 +98,15 @@ namespace s_zeus {
             {
                 return;
             }
-            fech_d = null;
+            error_ins = null;
             // The grid has AllowUserToAddRows off, so it holds only the rows returned by the
             // query. A row whose event is already in transactions_accesos is skipped, so another
             // click copies only new events.
             foreach (DataGridViewRow fila in dataGridView1.Rows)
             {
                 
-                id_usr = Convert.ToString(fila.Cells[0].Value);
-                tp_usr = Convert.ToString(fila.Cells[1].Value);
+                fecha_ev = Convert.ToString(fila.Cells[0].Value);
+                pin_usr = Convert.ToString(fila.Cells[1].Value);
                 // MAX(id) is read again for every grid row, so each insert has to finish before
                 // the next row asks for its id. Running two copies at once could hand out the same
                 // id twice.
@@ -134,20 +134,20 @@ namespace s_zeus {
                     }
                     catch (Exception ex)
                      {
-                        fech_d = ex.ToString();
+                        error_ins = ex.ToString();
                         ll_max++;
                     }
-                    // Column 0 holds the converted event date, not a user id. It is read back from
-                    // its text form and rewritten as yyyy-MM-dd HH:mm:ss before being stored.
-                    ld_max = Convert.ToDateTime(id_usr);
-                    id_usr = ld_max.ToString("yyyy-MM-dd HH:mm:ss");
+                    // Column 0 holds the converted event date. It is read back from its text form
+                    // and rewritten as yyyy-MM-dd HH:mm:ss before being stored.
+                    ld_fecha = Convert.ToDateTime(fecha_ev);
+                    fecha_ev = ld_fecha.ToString("yyyy-MM-dd HH:mm:ss");
                    
                     try
                     {
                         comando = new OdbcCommand("SELECT COUNT(*) FROM transactions_accesos WHERE date_n = ? AND time_n = ? AND pin = ? AND ip = ?", con1);
-                        comando.Parameters.AddWithValue("@date_n", ld_max.ToString("yyyy-MM-dd"));
-                        comando.Parameters.AddWithValue("@time_n", ld_max.ToString("HH:mm:ss"));
-                        comando.Parameters.AddWithValue("@pin", tp_usr ?? string.Empty);
+                        comando.Parameters.AddWithValue("@date_n", ld_fecha.ToString("yyyy-MM-dd"));
+                        comando.Parameters.AddWithValue("@time_n", ld_fecha.ToString("HH:mm:ss"));
+                        comando.Parameters.AddWithValue("@pin", pin_usr ?? string.Empty);
                         comando.Parameters.AddWithValue("@ip", "0");
                         if (Convert.ToInt32(comando.ExecuteScalar()) > 0)
                         {
@@ -159,33 +159,33 @@ namespace s_zeus {
                         string inser = "INSERT INTO transactions_accesos ( id, date_n, time_n,pin,ip ) VALUES ( ?, ? , ? ,? , '0'   );";
                         ListViewItem message = new ListViewItem();
                         message.ForeColor = Color.Green;
-                        message.Text = "Checada descargada del usuario: " + tp_usr + " en la lectora: 0" + " en la fecha: " + id_usr;
+                        message.Text = "Checada descargada del usuario: " + pin_usr + " en la lectora: 0" + " en la fecha: " + fecha_ev;
                                               
                         comando = new OdbcCommand(inser, con1);
                         comando.Parameters.AddWithValue("@id", ll_max.ToString());
-                        comando.Parameters.AddWithValue("@date_n", id_usr);
-                        comando.Parameters.AddWithValue("@time_n", id_usr);
-                        comando.Parameters.AddWithValue("@pin", tp_usr ?? string.Empty);
+                        comando.Parameters.AddWithValue("@date_n", fecha_ev);
+                        comando.Parameters.AddWithValue("@time_n", fecha_ev);
+                        comando.Parameters.AddWithValue("@pin", pin_usr ?? string.Empty);
                         comando.ExecuteNonQuery();
-                        System.IO.File.AppendAllText(@"C:\Asistencia_Zeus\Desc.txt", "Checada descargada del usuario: " + tp_usr + " en la lectora: 0" + " en la fecha: " + id_usr + Environment.NewLine);
+                        System.IO.File.AppendAllText(@"C:\Asistencia_Zeus\Desc.txt", "Checada descargada del usuario: " + pin_usr + " en la lectora: 0" + " en la fecha: " + fecha_ev + Environment.NewLine);
 
                     }
                     catch (Exception ex)
                     {
-                        fech_d = ex.ToString();
+                        error_ins = ex.ToString();
                         ListViewItem message = new ListViewItem();
                         message.ForeColor = Color.Red;
-                        message.Text = "Error en la inserccion: " + fech_d;
+                        message.Text = "Error en la inserccion: " + error_ins;
                     }
                     
                 }
                 dr.Close();
                 // The values are cleared after each row so that the next row cannot reuse them.
-                id_usr = "";
-                tp_usr = "";
+                fecha_ev = "";
+                pin_usr = "";
          
             }
-            System.Windows.Forms.MessageBox.Show(fech_d == null ? "Descarga completa" : "Error en la inserccion: " + fech_d);
+            System.Windows.Forms.MessageBox.Show(error_ins == null ? "Descarga completa" : "Error en la inserccion: " + error_ins);
         }
 
         private void button9_Click(object sender, EventArgs e)
